@@ -33,6 +33,7 @@ public partial class MainPage : ContentPage
         DataBank.standartCheck = Preferences.Get("StandartCheck", true);
         
         DataBank.speedCheck = Preferences.Get("SpeedCheck", true);
+        DataBank.DeviceSerial = Preferences.Get("DeviceSerial", "");
         // Instance is set before the timer starts so other code can reach the page immediately.
         Instance = this;
         StartDispatcherTimer();

@@ -1,5 +1,4 @@
 using CommunityToolkit.Maui;
-using CYMEVIK.Views;
 using Microsoft.Extensions.Logging;
 using CYMEVIK.back;
 using CYMEVIK.ModelPage;
@@ -21,7 +20,9 @@ namespace CYMEVIK
                 {
                     // Maps the CameraPreview control to its Android handler; without it the
                     // control has no native view.
+#if ANDROID
                     handlers.AddHandler<CameraPreview, CameraPreviewHandler>();
+#endif
                 })
                 .ConfigureFonts(fonts =>
                 {

@@ -15,13 +15,17 @@ public class CameraPreview : View
     // Команда из MainPage: начать запись видео
     public void StartRecording()
     {
+#if ANDROID
         (Handler as CameraPreviewHandler)?.StartRecording();
+#endif
     }
 
     // Команда из MainPage: остановить и сохранить запись
     public void StopRecording()
     {
+#if ANDROID
         (Handler as CameraPreviewHandler)?.StopRecording();
+#endif
     }
 
     // Вызывается из Handler (Android поток) — переключаем на UI поток
@@ -39,6 +43,8 @@ public class CameraPreview : View
     // Команда: сделать скриншот
     public void CaptureScreenshot()
     {
+#if ANDROID
         (Handler as CameraPreviewHandler)?.CaptureScreenshot();
+#endif
     }
 }
