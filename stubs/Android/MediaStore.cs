@@ -82,7 +82,7 @@ namespace Android.Content
 		// Each item's id stands for its file; a rename keeps the id, so the item's URI stays.
 		static readonly List<string> items = new();
 
-		static string Root =>
+		internal static string Root =>
 			System.Environment.GetEnvironmentVariable("ANDROID_STORAGE") is { Length: > 0 } root
 				? root
 				: System.IO.Path.Combine(System.IO.Path.GetTempPath(), "android-storage");
