@@ -74,7 +74,7 @@ public class BluetoothTests
         // Stray bytes, then a packet split across two reads.
         var packet = Telemetry.Packet(11f, 0f);
         device.Write([0x01, 0x7F, .. packet[..10]]);
-        Thread.Sleep(300);
+        Thread.Sleep(1000);
         device.Write(packet[10..]);
         app.WaitFor(Harness.Speed(11f));
 
@@ -134,7 +134,7 @@ public class BluetoothTests
 
         await service.SendDataAsync([1, 2, 3]);
         var sent = new byte[3];
-        await device.ReadExactlyAsync(sent);
+        device.ReadExactly(sent);
         Assert.Equal([1, 2, 3], sent);
 
         // The page's reader takes what arrives too, so the device sends until this read has it.
@@ -148,7 +148,7 @@ public class BluetoothTests
 
         await service.DisconnectAsync();
         Assert.False(service.IsConnected);
-        Assert.Equal(0, await device.ReadAsync(new byte[1]));
+        Assert.Equal(0, device.Read(new byte[1]));
         app.WaitFor("Переподключиться");
     }
 }

@@ -45,6 +45,7 @@ public sealed class Harness : IDisposable
         Phone.Tap("ПОДКЛЮЧИТЬСЯ");
         Phone.Pick("CYMEVIK");
         link = device.AcceptTcpClient();
+        link.ReceiveTimeout = 10000;
         WaitFor("Успешно подключено");
         Phone.Tap("OK");
         return link.GetStream();
