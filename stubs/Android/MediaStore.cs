@@ -172,7 +172,7 @@ namespace Android.Content
             return new Cursor(columns, rows.Select(row => columns.Select(column => row[column]).ToArray()).ToList());
         }
 
-        Dictionary<string, object> Row(string path) => new()
+        static Dictionary<string, object> Row(string path) => new()
         {
             [Id] = IdOf(path),
             [DisplayName] = System.IO.Path.GetFileName(path),

@@ -1,8 +1,8 @@
 // Stand-in for what MAUI's Android layer does for a running app, which its plain .NET build leaves
 // unimplemented: the main thread, MainThread and Preferences, a window with a MauiContext, Shell
-// pages created and told they appear where the platform does it, the back button, and the touch
-// screen: taps, typing, switches, list items and flyout items, with a text view of what the
-// current page and any open popup show.
+// pages created and told they appear where the platform does it, alerts, the back button, and the
+// touch screen: taps, typing, switches, list items and flyout items, with a text view of what the
+// current page and any open popup or alert show.
 using System.Reflection;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls.Internals;
@@ -51,7 +51,7 @@ public sealed class Phone : IDisposable
     {
         DispatcherProvider.SetCurrent(provider);
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [() => !current!.looper.IsDispatchRequired, (Action<Action>)(action => current!.looper.Dispatch(action))]);
+            .Invoke(null, [() => current?.looper.IsDispatchRequired == false, (Action<Action>)(action => current?.looper.Dispatch(action))]);
         typeof(Preferences).GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, [new FilePreferences()]);
     }
@@ -86,9 +86,12 @@ public sealed class Phone : IDisposable
             return false;
         shown?.SendDisappearing();
         shown = page;
-        // A page on the screen has its platform view, so its alerts are shown at once.
-        platformEnabled.SetValue(page, true);
-        page?.SendAppearing();
+        if (page != null)
+        {
+            // A page on the screen has its platform view, so its alerts are shown at once.
+            platformEnabled.SetValue(page, true);
+            page.SendAppearing();
+        }
         return true;
     });
 
@@ -197,8 +200,10 @@ public sealed class Phone : IDisposable
         if (Shell.FlyoutIsPresented)
             lines.Add("Меню: " + string.Join(" | ", Shell.Items.Select(item => item.Title)));
         foreach (var (alert, _) in alerts)
-            lines.AddRange(new[] { "--- alert ---", alert.Title, alert.Message, alert.Accept, alert.Cancel }
-                .Where(text => text != null).Select((text, i) => i > 2 ? $"[{text}]" : text));
+        {
+            lines.AddRange(["--- alert ---", alert.Title, alert.Message]);
+            lines.AddRange(new[] { alert.Accept, alert.Cancel }.OfType<string>().Select(button => $"[{button}]"));
+        }
         foreach (var root in alerts.Count > 0 ? [] : Roots)
         {
             if (root is Popup)

@@ -21,6 +21,7 @@ public class VideoRecordsTests
         Put("Other", "чужое.mp4", 0);
 
         app.Phone.Menu("Записи видео");
+        app.WaitFor("старое.mp4");
         var screen = app.Screen;
         Assert.True(screen.IndexOf("новое.mp4") < screen.IndexOf("старое.mp4"), screen);
         Assert.DoesNotContain("чужое.mp4", screen);
