@@ -10,7 +10,7 @@ public class AppTests
         using var app = new Harness();
         Assert.Equal(["Главная", "Настройки", "Записи видео", "О приложении"],
             app.Phone.Run(() => app.Phone.Shell.Items.Select(item => item.Title).ToArray()));
-        Assert.IsType<MainPage>(app.Phone.Run(() => app.Phone.Shell.CurrentPage));
+        Assert.IsType<MainPage>(app.CurrentPage);
         Assert.Contains("ПОДКЛЮЧИТЬСЯ", app.Screen);
     }
 
@@ -19,12 +19,12 @@ public class AppTests
     {
         using var app = new Harness();
         app.Phone.Menu("Настройки");
-        Assert.IsType<ModelPage.SettingPage>(app.Phone.Run(() => app.Phone.Shell.CurrentPage));
+        Assert.IsType<ModelPage.SettingPage>(app.CurrentPage);
         app.Phone.Menu("Главная");
         app.Phone.Tap("bluetooth.png");
-        Assert.IsType<ModelPage.BluetoothConnect>(app.Phone.Run(() => app.Phone.Shell.CurrentPage));
+        Assert.IsType<ModelPage.BluetoothConnect>(app.CurrentPage);
         Assert.True(app.Phone.Back());
-        Assert.IsType<MainPage>(app.Phone.Run(() => app.Phone.Shell.CurrentPage));
+        Assert.IsType<MainPage>(app.CurrentPage);
     }
 
     [Fact]
@@ -35,7 +35,7 @@ public class AppTests
         Assert.True(app.Phone.Run(() => app.Phone.Shell.FlyoutIsPresented));
         Assert.True(app.Phone.Back());
         Assert.False(app.Phone.Run(() => app.Phone.Shell.FlyoutIsPresented));
-        Assert.IsType<MainPage>(app.Phone.Run(() => app.Phone.Shell.CurrentPage));
+        Assert.IsType<MainPage>(app.CurrentPage);
         Assert.False(app.Phone.Back());
     }
 

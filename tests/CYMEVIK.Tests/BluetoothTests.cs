@@ -36,7 +36,7 @@ public class BluetoothTests
     {
         using var app = new Harness();
         app.Connect();
-        Assert.IsType<MainPage>(app.Phone.Run(() => app.Phone.Shell.CurrentPage));
+        Assert.IsType<MainPage>(app.CurrentPage);
         Assert.DoesNotContain("ПОДКЛЮЧИТЬСЯ", app.Screen);
         Harness.WaitUntil(() => !app.Screen.Contains("check.png"), 10, "the lamps to hide");
     }
@@ -49,7 +49,7 @@ public class BluetoothTests
         app.Phone.Pick("Никто");
         app.WaitFor("Не удалось подключиться");
         app.Phone.Tap("OK");
-        Assert.IsType<ModelPage.BluetoothConnect>(app.Phone.Run(() => app.Phone.Shell.CurrentPage));
+        Assert.IsType<ModelPage.BluetoothConnect>(app.CurrentPage);
         Assert.DoesNotContain("Не удалось", app.Screen);
     }
 

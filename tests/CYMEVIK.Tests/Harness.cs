@@ -39,6 +39,11 @@ public sealed class Harness : IDisposable
 
     public string Screen => Phone.Screen();
 
+    public Page? CurrentPage => Phone.Run(() => Phone.Shell.CurrentPage);
+
+    // RecordPage's camera view; its events stand for the camera handler's reports.
+    public CameraPreview Camera => Phone.Run(() => Phone.Shell.CurrentPage.FindByName<CameraPreview>("cameraPreview"));
+
     // Connects through the main screen as the user does, and returns the device's end of the link.
     public NetworkStream Connect()
     {
@@ -60,7 +65,7 @@ public sealed class Harness : IDisposable
         values.Put(MediaStore.IMediaColumns.MimeType, "video/mp4");
         values.Put(MediaStore.IMediaColumns.RelativePath, "Movies/CYMEVIK");
         var uri = Android.App.Application.Context.ContentResolver!.Insert(MediaStore.Video.Media.ExternalContentUri, values)!.ToString();
-        Phone.Run(() => Phone.Shell.CurrentPage.FindByName<CameraPreview>("cameraPreview").RaiseSaved(uri));
+        Camera.RaiseSaved(uri);
         Phone.Settle();
         return uri;
     }

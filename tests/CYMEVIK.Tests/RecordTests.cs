@@ -82,7 +82,7 @@ public class RecordTests
         using var app = new Harness();
         app.Phone.Tap("ЗАПИСЬ ВИДЕО");
         app.Phone.Tap("Запись");
-        app.Phone.Run(() => app.Phone.Shell.CurrentPage.FindByName<Controls.CameraPreview>("cameraPreview").RaiseFailed("нет места"));
+        app.Camera.RaiseFailed("нет места");
         app.Phone.Settle();
         Assert.Contains("Ошибка записи", app.Screen);
         Assert.Contains("нет места", app.Screen);

@@ -31,6 +31,6 @@ public class VideoRecordsTests
         Assert.StartsWith("content://media/external/video/media/", Context.StartedActivities[^1].Data?.ToString());
 
         app.Phone.Tap("back.png");
-        Assert.IsType<MainPage>(app.Phone.Run(() => app.Phone.Shell.CurrentPage));
+        Assert.IsType<MainPage>(app.CurrentPage);
     }
 }
