@@ -143,10 +143,10 @@ namespace Android.Content
             string[]? selectionArgs, string? sortOrder)
         {
             string[] columns = projection ?? [Id, DisplayName, DateAdded, RelativePath, Data];
+            var collection = extensions.Where(pair => Kind(pair.Key) == Kind(uri.ToString())).Select(pair => pair.Value).ToList();
             var rows = Directory.Exists(Root)
                 ? Directory.EnumerateFiles(Root, "*", SearchOption.AllDirectories)
-                    .Where(path => extensions.Any(pair => Kind(pair.Key) == Kind(uri.ToString()) &&
-                        path.EndsWith(pair.Value, StringComparison.OrdinalIgnoreCase)))
+                    .Where(path => collection.Any(extension => path.EndsWith(extension, StringComparison.OrdinalIgnoreCase)))
                     .Select(Row)
                 : [];
 
