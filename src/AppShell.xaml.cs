@@ -7,7 +7,6 @@ namespace CYMEVIK
             InitializeComponent();
 
             // Регистрация маршрутов для навигации
-            Routing.RegisterRoute("MainPage", typeof(MainPage));
             // Route names differ from page names: "ProfilePage" opens SettingPage and
             // "SettingsPage" opens InformPage, matching the Route values of the flyout items in
             // the markup.

@@ -18,10 +18,11 @@ public class AppTests
     public void FlyoutItemOpensItsPageAndBackLeavesAPushedPage()
     {
         using var app = new Harness();
+        app.Phone.Tap("bluetooth.png");
+        Assert.IsType<ModelPage.BluetoothConnect>(app.CurrentPage);
         app.Phone.Menu("Настройки");
         Assert.IsType<ModelPage.SettingPage>(app.CurrentPage);
         app.Phone.Menu("Главная");
-        app.Phone.Tap("bluetooth.png");
         Assert.IsType<ModelPage.BluetoothConnect>(app.CurrentPage);
         Assert.True(app.Phone.Back());
         Assert.IsType<MainPage>(app.CurrentPage);
