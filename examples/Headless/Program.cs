@@ -4,7 +4,7 @@ using Android.Headless;
 
 var phone = Phone.Start(CYMEVIK.MauiProgram.CreateMauiApp);
 Console.WriteLine(phone.Screen());
-Console.WriteLine("Команды: show, tap X, type X ТЕКСТ, toggle X, pick ТЕКСТ, menu ПУНКТ, back, wait СЕКУНДЫ, quit");
+Console.WriteLine("Команды: show, tap X, type X ТЕКСТ, toggle X, pick ТЕКСТ, pull, menu ПУНКТ, back, wait СЕКУНДЫ, quit");
 while (Console.ReadLine() is { } line)
 {
     var parts = line.Trim().Split(' ', 2);
@@ -22,6 +22,7 @@ while (Console.ReadLine() is { } line)
                 break;
             case "toggle": phone.Toggle(argument); break;
             case "pick": phone.Pick(argument); break;
+            case "pull": phone.Pull(); break;
             case "menu": phone.Menu(argument); break;
             case "back":
                 if (!phone.Back())

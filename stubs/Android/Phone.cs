@@ -1,8 +1,8 @@
 // Stand-in for what MAUI's Android layer does for a running app, which its plain .NET build leaves
 // unimplemented: the main thread, MainThread and Preferences, a window with a MauiContext, Shell
 // pages created and told they appear where the platform does it, alerts, the back button, and the
-// touch screen: taps, typing, switches, list items and flyout items, with a text view of what the
-// current page and any open popup or alert show.
+// touch screen: taps, typing, switches, list items, pull to refresh and flyout items, with a text
+// view of what the current page and any open popup or alert show.
 using System.Reflection;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls.Internals;
@@ -185,6 +185,13 @@ public sealed class Phone : IDisposable
         Settle();
     }
 
+    // Pulls the visible list down: the platform sets IsRefreshing, and the RefreshView reports it.
+    public void Pull()
+    {
+        Run(() => (Visible(Roots).OfType<RefreshView>().FirstOrDefault() ?? throw new ArgumentException("Nothing to pull")).IsRefreshing = true);
+        Settle();
+    }
+
     // Picks a flyout item by its title.
     public void Menu(string title)
     {
@@ -230,6 +237,9 @@ public sealed class Phone : IDisposable
                         break;
                     case Switch toggle:
                         lines.Add($"{name}: {(toggle.IsToggled ? "вкл" : "выкл")}");
+                        break;
+                    case GraphicsView:
+                        lines.Add($"({name})");
                         break;
                 }
             }
