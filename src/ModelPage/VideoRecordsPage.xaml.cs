@@ -32,7 +32,18 @@ public partial class VideoRecordsPage : ContentPage
         _videos.Clear();
         // The MediaStore cursor and thumbnail decoding run off the UI thread; items are added back
         // on the UI thread after the await.
-        var items = await Task.Run(QueryVideos);
+        List<VideoItem> items;
+        try
+        {
+            items = await Task.Run(QueryVideos);
+        }
+        catch (Exception ex)
+        {
+            // A refused query (for example, storage permission denied) is reported, so the caller
+            // still ends the refresh.
+            await DisplayAlert("Записи видео", "Не удалось загрузить: " + ex.Message, "OK");
+            return;
+        }
         foreach (var v in items)
             _videos.Add(v);
     }

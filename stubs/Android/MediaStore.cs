@@ -1,7 +1,8 @@
 // Stand-in for Android's MediaStore over a folder: the setting ANDROID_STORAGE, a temp folder by
 // default, stands for the shared storage. An inserted item is a file at
 // <root>/<relative path>/<display name + extension from the MIME type>; a file put there by hand
-// counts as an item of its collection too.
+// counts as an item of its collection too. While ANDROID_STORAGE_DENIED=1 the storage permission is
+// refused, and a query throws as Android's does.
 using System.Text.RegularExpressions;
 using Android.Graphics;
 
@@ -142,6 +143,8 @@ namespace Android.Content
         public Android.Database.ICursor? Query(Android.Net.Uri uri, string[]? projection, string? selection,
             string[]? selectionArgs, string? sortOrder)
         {
+            if (System.Environment.GetEnvironmentVariable("ANDROID_STORAGE_DENIED") == "1")
+                throw new System.Security.SecurityException("Permission Denial: reading " + uri);
             string[] columns = projection ?? [Id, DisplayName, DateAdded, RelativePath, Data];
             var collection = extensions.Where(pair => Kind(pair.Key) == Kind(uri.ToString())).Select(pair => pair.Value).ToList();
             var rows = Directory.Exists(Root)

@@ -32,6 +32,7 @@ public sealed class Harness : IDisposable
         nobody.Stop();
         Environment.SetEnvironmentVariable("ANDROID_STORAGE", Storage);
         Environment.SetEnvironmentVariable("ANDROID_BT_OFF", adapterOff ? "1" : null);
+        Environment.SetEnvironmentVariable("ANDROID_STORAGE_DENIED", null);
         Environment.SetEnvironmentVariable("ANDROID_BT_PAIRED",
             $"CYMEVIK=127.0.0.1:{((IPEndPoint)device.LocalEndpoint).Port};Никто=127.0.0.1:{nobodyPort}");
         Phone = Phone.Start(MauiProgram.CreateMauiApp);

@@ -30,6 +30,13 @@ public class VideoRecordsTests
         Assert.Equal(Intent.ActionView, Context.StartedActivities[^1].Action);
         Assert.StartsWith("content://media/external/video/media/", Context.StartedActivities[^1].Data?.ToString());
 
+        // A refused query is reported and ends the pull.
+        Environment.SetEnvironmentVariable("ANDROID_STORAGE_DENIED", "1");
+        app.Phone.Pull();
+        app.WaitFor("Не удалось загрузить");
+        app.Phone.Tap("OK");
+        Assert.False(app.Phone.Run(() => app.Phone.Shell.CurrentPage.FindByName<RefreshView>("Refresher").IsRefreshing));
+
         app.Phone.Tap("back.png");
         Assert.IsType<MainPage>(app.CurrentPage);
     }
