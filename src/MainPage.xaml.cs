@@ -100,6 +100,10 @@ public partial class MainPage : ContentPage
         if (service == null) return;
         _bluetoothService = service;
         
+        // Each connect hands the same shared service over again, so the handlers are taken off
+        // first and every event reaches the page once.
+        _bluetoothService.ConnectionStatusChanged -= OnConnectionStatusChanged;
+        _bluetoothService.DataReceived -= OnDataReceived;
         _bluetoothService.ConnectionStatusChanged += OnConnectionStatusChanged;
         _bluetoothService.DataReceived += OnDataReceived;
         UpdateConnectButton(_bluetoothService.IsConnected);

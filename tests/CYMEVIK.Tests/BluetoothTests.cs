@@ -122,6 +122,14 @@ public class BluetoothTests
         device.Close();
         app.WaitFor("Переподключиться");
         Assert.Contains("(check.png)", app.Screen);
+
+        // Connected again, the page reads each arrival once: a packet split across two reads comes whole.
+        device = app.Connect("Переподключиться");
+        var packet = Telemetry.Packet(11f, 0f);
+        device.Write(packet[..10]);
+        Thread.Sleep(1000);
+        device.Write(packet[10..]);
+        app.WaitFor(Harness.Speed(11f));
     }
 
     [Fact]

@@ -45,10 +45,11 @@ public sealed class Harness : IDisposable
     // RecordPage's camera view; its events stand for the camera handler's reports.
     public CameraPreview Camera => Phone.Run(() => Phone.Shell.CurrentPage.FindByName<CameraPreview>("cameraPreview"));
 
-    // Connects through the main screen as the user does, and returns the device's end of the link.
-    public NetworkStream Connect()
+    // Connects through the main screen's connect frame as the user does, and returns the device's
+    // end of the link.
+    public NetworkStream Connect(string frame = "ПОДКЛЮЧИТЬСЯ")
     {
-        Phone.Tap("ПОДКЛЮЧИТЬСЯ");
+        Phone.Tap(frame);
         Phone.Pick("CYMEVIK");
         link = device.AcceptTcpClient();
         link.ReceiveTimeout = 10000;
