@@ -27,9 +27,6 @@ public partial class VideoRecordsPage : ContentPage
 
     private async Task LoadAsync()
     {
-        // Clearing before the query leaves the list empty while the background query runs, so
-        // every load rebuilds the list from scratch instead of appending.
-        _videos.Clear();
         // The MediaStore cursor and thumbnail decoding run off the UI thread; items are added back
         // on the UI thread after the await.
         List<VideoItem> items;
@@ -44,6 +41,9 @@ public partial class VideoRecordsPage : ContentPage
             await DisplayAlert("Записи видео", "Не удалось загрузить: " + ex.Message, "OK");
             return;
         }
+        // Clearing only once the query is back, with no await before the items are added, lets
+        // every load rebuild the list from scratch, even when a pull overlaps the load on appearing.
+        _videos.Clear();
         foreach (var v in items)
             _videos.Add(v);
     }
