@@ -44,8 +44,8 @@ public partial class RecordPage : ContentPage
         base.OnDisappearing();
         DataBank.SpeedShotTriggered -= OnSpeedShot;
         // If the page leaves mid-recording, the clip is stopped so it is not left running
-        // unattended.
-        if (_isRecording) cameraPreview.StopRecording();
+        // unattended, through the Стоп branch, so a return finds the page idle.
+        if (_isRecording) OnRecordClicked(this, EventArgs.Empty);
     }
 
     private void OnSpeedShot()
