@@ -125,6 +125,8 @@ public partial class MainPage : ContentPage
         }
         else
         { 
+            // A sweep still running is cancelled, so it cannot hide the lamps after the drop.
+            _animationToken?.Cancel();
             // The button starts transparent and half-size, then fades and springs in over 400 ms.
             ConnectBluetoothBtn.Opacity = 0;
             ConnectBluetoothBtn.Scale = 0.5;
