@@ -242,7 +242,12 @@ namespace CYMEVIK.Controls
                 if (value is VideoRecordEvent.Finalize f)
                 {
                     if (f.HasError)
+                    {
+                        // The recording has ended, so the handler lets go of it and a later start
+                        // records again, as the page that shows the error expects.
+                        _handler.StopRecording();
                         _handler.OnError($"RecordError code={f.Error}");
+                    }
                     else
                         _handler.OnFinalized(f.OutputResults?.OutputUri?.ToString());
                 }
