@@ -41,9 +41,9 @@ public class BluetoothService : IBluetoothService
             // 1) Сокет уже не подключён — считаем, что линия разорвана.
             if (_socket == null || !_socket.IsConnected)
             {
-                // The setter already raises the event on a change, so listeners can get false
-                // twice here.
-                IsConnected = false;
+                // The flag is set without the setter, so listeners get false once, from the
+                // invoke below.
+                _isConnected = false;
                 ConnectionStatusChanged?.Invoke(this, false);
                 break;
             }
@@ -51,7 +51,7 @@ public class BluetoothService : IBluetoothService
             // 2) Если адаптер Bluetooth выключен — тоже считаем линию разорванной
             if (_adapter == null || !_adapter.IsEnabled)
             {
-                IsConnected = false;
+                _isConnected = false;
                 ConnectionStatusChanged?.Invoke(this, false);
                 break;
             }
@@ -139,8 +139,7 @@ public async Task<bool> ConnectAsync(string macAddress)
         _inputStream = _socket.InputStream;
         _outputStream = _socket.OutputStream;
         
-        // Subscribers get true here and possibly again from the setter below, so handlers should
-        // tolerate duplicates.
+        // Subscribers get true here, once: the flag below is set without the setter.
         ConnectionStatusChanged?.Invoke(this, true);
 
         _readCts = new CancellationTokenSource();
@@ -150,7 +149,7 @@ public async Task<bool> ConnectAsync(string macAddress)
         _ = Task.Run(() => ListenForDataAsync(_readCts.Token));
         _ = Task.Run(() => MonitorConnectionAsync(_monitorToken.Token));
             
-        IsConnected = true;
+        _isConnected = true;
         return true;
     }
     catch (Exception ex)
