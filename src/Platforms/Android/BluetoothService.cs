@@ -154,6 +154,8 @@ public async Task<bool> ConnectAsync(string macAddress)
     }
     catch (Exception ex)
     {
+        // The socket of a failed connect is closed, so its native socket is not leaked.
+        try { _socket?.Close(); } catch { }
         ConnectionStatusChanged?.Invoke(this, false);
         IsConnected = false;
         return false;
