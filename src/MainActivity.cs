@@ -21,7 +21,7 @@ public class MainActivity : MauiAppCompatActivity
     {
         // API 31 split Bluetooth access into scan and connect runtime permissions; older versions
         // use the legacy pair.
-        if ((int)Build.VERSION.SdkInt >= 31) // Android 12+
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.S) // Android 12+
         {
             string[] permissions = new string[]
             {

@@ -166,7 +166,7 @@ namespace CYMEVIK.Controls
             values.Put(MediaStore.IMediaColumns.MimeType, "image/png");
             // RelativePath exists only from API 29; on older systems the file goes to the default
             // pictures location.
-            if ((int)Build.VERSION.SdkInt >= 29)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
                 values.Put(MediaStore.IMediaColumns.RelativePath, Android.OS.Environment.DirectoryPictures + "/CYMEVIK");
 
             var resolver = Context.ContentResolver;
@@ -195,7 +195,7 @@ namespace CYMEVIK.Controls
                 var values = new ContentValues();
                 values.Put(MediaStore.IMediaColumns.DisplayName, name);
                 values.Put(MediaStore.IMediaColumns.MimeType, "video/mp4");
-                if ((int)Build.VERSION.SdkInt >= 29)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
                     values.Put(MediaStore.IMediaColumns.RelativePath, Android.OS.Environment.DirectoryMovies + "/CYMEVIK");
 
                 var options = new MediaStoreOutputOptions.Builder(

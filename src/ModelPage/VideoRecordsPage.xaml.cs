@@ -65,7 +65,7 @@ public partial class VideoRecordsPage : ContentPage
 
         // Android 10+ хранит путь в MediaColumns.RELATIVE_PATH
         // Android 9- — в MediaColumns.DATA (полный путь)
-        string isQPlus    = (int)Android.OS.Build.VERSION.SdkInt >= 29
+        string isQPlus    = Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Q
                           ? Android.Provider.MediaStore.IMediaColumns.RelativePath!
                           : Android.Provider.MediaStore.IMediaColumns.Data!;
 
@@ -76,7 +76,7 @@ public partial class VideoRecordsPage : ContentPage
                           : $"{Android.Provider.MediaStore.IMediaColumns.Data} LIKE ?";
 
         // На Android 10+ папка сохраняется как "CYMEVIK/" внутри пути
-        string[] selectionArgs = (int)Android.OS.Build.VERSION.SdkInt >= 29
+        string[] selectionArgs = Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Q
             ? new[] { "%CYMEVIK%" }
             : new[] { "%/CYMEVIK/%" };
 
