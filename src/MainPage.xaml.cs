@@ -216,21 +216,21 @@ public partial class MainPage : ContentPage
         byte[] odoBytes   = UbinUnpack4(packet, 25);
         
         // Превращаем байты прямо в float (сохраняя точность)
-        float speedAvg = BitConverter.ToSingle(speedBytes, 0);
+        float speed = BitConverter.ToSingle(speedBytes, 0);
         // The device value is divided by 1000 for display in km. For example, 12345 becomes
         // 12.345.
-        float odoAvg   = BitConverter.ToSingle(odoBytes, 0)/1000;
+        float odometer = BitConverter.ToSingle(odoBytes, 0)/1000;
 
         // Labels and the drawable are touched only on the main thread. Resetting _counter here
         // restarts the no-data timeout.
         MainThread.BeginInvokeOnMainThread(() =>
         {
-            SpeedMeaning.Text = $"{speedAvg:F1} км/ч";
-            OdomMeaning.Text = $"{odoAvg:F3} км";
-            DataBank.PushSpeed(speedAvg,odoAvg);
-            SpeedometerOmodmeter.Text = $"{odoAvg:F3} км";
+            SpeedMeaning.Text = $"{speed:F1} км/ч";
+            OdomMeaning.Text = $"{odometer:F3} км";
+            DataBank.PushSpeed(speed,odometer);
+            SpeedometerOmodmeter.Text = $"{odometer:F3} км";
             _counter = 0;
-            _drawable.Speed = speedAvg;
+            _drawable.Speed = speed;
             SpeedometerView.Invalidate();
         });
         }
