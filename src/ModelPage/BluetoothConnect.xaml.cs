@@ -77,26 +77,26 @@ public partial class BluetoothConnect : ContentPage
         lvBluetoothBoundedDevices.SelectedItem = null;
 
         // The popup is shown before connecting, so it is visible while ConnectAsync runs.
-        var successPopup = new ConnectionStatusPopup();
+        var statusPopup = new ConnectionStatusPopup();
         var completionSource = new TaskCompletionSource<bool>();
 
         try
         {
             // Подписываемся на событие нажатия кнопки Ok
-            successPopup.OkClicked += (s, args) => completionSource.TrySetResult(true);
+            statusPopup.OkClicked += (s, args) => completionSource.TrySetResult(true);
 
             // Показываем попап с уведомлением о состоянии подключения
-            this.ShowPopup(successPopup);
+            this.ShowPopup(statusPopup);
 
             // Подключаемся к устройству
             if (await _bluetoothService.ConnectAsync(device.Address))
             {
                 _connectedDevice = device;
-                successPopup.ShowSuccessState(device.Name);
+                statusPopup.ShowSuccessState(device.Name);
             }
             else
             {
-                successPopup.ShowErrorState();
+                statusPopup.ShowErrorState();
             }
 
             // Ожидаем закрытия попапа
@@ -114,7 +114,7 @@ public partial class BluetoothConnect : ContentPage
         catch (Exception)
         {
             // Any exception closes the popup so it does not stay open.
-            successPopup.Close();
+            statusPopup.Close();
         }
     }
 
