@@ -103,7 +103,7 @@ public partial class RecordPage : ContentPage
     {
         try
         {
-            var ctx2 = Platform.CurrentActivity ?? Android.App.Application.Context;
+            var ctx = Platform.CurrentActivity ?? Android.App.Application.Context;
             var intent = new Android.Content.Intent(Android.Content.Intent.ActionView);
             if (!string.IsNullOrEmpty(_lastSavedUri))
             {
@@ -121,7 +121,7 @@ public partial class RecordPage : ContentPage
             // The context may be the application context rather than an activity, and starting an
             // activity from it requires NewTask.
             intent.AddFlags(Android.Content.ActivityFlags.NewTask);
-            ctx2.StartActivity(intent);
+            ctx.StartActivity(intent);
         }
         catch (Exception ex) { await DisplayAlert("Галерея", "Не удалось открыть: " + ex.Message, "OK"); }
     } private async void OnRecordingFailed(object? sender, string error)
