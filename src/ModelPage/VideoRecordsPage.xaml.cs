@@ -65,14 +65,14 @@ public partial class VideoRecordsPage : ContentPage
 
         // Android 10+ хранит путь в MediaColumns.RELATIVE_PATH
         // Android 9- — в MediaColumns.DATA (полный путь)
-        string isQPlus    = Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Q
+        string pathColumn = Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Q
                           ? Android.Provider.MediaStore.IMediaColumns.RelativePath!
                           : Android.Provider.MediaStore.IMediaColumns.Data!;
 
         // From API 29 the filter matches the relative folder path, and below that the full file
         // path in the DATA column.
         string selection  = OperatingSystem.IsAndroidVersionAtLeast(29)
-                          ? $"{isQPlus} LIKE ?"
+                          ? $"{pathColumn} LIKE ?"
                           : $"{Android.Provider.MediaStore.IMediaColumns.Data} LIKE ?";
 
         // На Android 10+ папка сохраняется как "CYMEVIK/" внутри пути
