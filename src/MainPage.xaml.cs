@@ -19,7 +19,7 @@ public partial class MainPage : ContentPage
     private IBluetoothService _bluetoothService;
     private IDispatcherTimer _timer;
     private int _counter;
-    public static  event Action<CYMEVIK.back.IBluetoothService> BluetoothServiceInitialized;
+    public static event Action<IBluetoothService> BluetoothServiceInitialized;
 
     public static MainPage Instance { get; private set; }
     public MainPage()
