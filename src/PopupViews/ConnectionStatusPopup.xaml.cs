@@ -50,4 +50,4 @@ public partial class ConnectionStatusPopup : Popup
         OkClicked?.Invoke(this, EventArgs.Empty);
         Close(true);
     }
-};
+}
