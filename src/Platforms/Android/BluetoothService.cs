@@ -2,7 +2,8 @@ using Android.Bluetooth;
 using Android.Content;
 using Java.Util;
 using AndroidX.Core.Content;
-using Android;using CYMEVIK.back;
+using Android;
+using CYMEVIK.back;
 
 namespace CYMEVIK.Platforms.Android;
 
